@@ -1,0 +1,24 @@
+using System.Diagnostics; using System.Security.Cryptography; using System.Text; using System.Text.Json.Nodes;
+namespace WorkRunner;
+sealed class UpdateChannel{
+ string root,mode,version,device; Uri origin; string controllerPublic;
+ public string State{get;private set;}public long AuthorizedUntil{get;private set;}
+ public UpdateChannel(string root,string mode,string version,string device,Uri origin,string controllerPublic){this.root=root;this.mode=mode;this.version=version;this.device=device;this.origin=origin;this.controllerPublic=controllerPublic;}
+ // Any failure holds the update state. The old unit continues; a pending
+ // stage is only left untouched, not consumed.
+ public void Failed(Exception error)=>State="held:"+error.GetType().Name;
+ public async Task<string?> Stage(CancellationToken token){string policy=Path.Combine(root,"update-policy.json");if(!File.Exists(policy))return null;DurableFiles.NoLinks(policy);var n=JsonNode.Parse(File.ReadAllText(policy))!;if(n["enabled"]?.GetValue<bool>()!=true)return null;string channel=n["channel"]?.GetValue<string>()??"stable";if(channel is not("stable" or "preview"))throw new IOException("Unknown update channel");using RSA trust=Crypto.Public(controllerPublic);using var transport=new NetworkTransport(origin,root);using var deadline=CancellationTokenSource.CreateLinkedTokenSource(token);deadline.CancelAfter(TimeSpan.FromMinutes(10));async Task<byte[]>Fetch(string url,int limit){using var request=new HttpRequestMessage(HttpMethod.Get,url);using var response=await transport.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,deadline.Token);response.EnsureSuccessStatusCode();using var stream=await response.Content.ReadAsStreamAsync(deadline.Token);using var memory=new MemoryStream();byte[] buffer=new byte[65536];int read;while((read=await stream.ReadAsync(buffer,deadline.Token))>0){if(memory.Length+read>limit)throw new IOException("Update exceeds size limit");memory.Write(buffer,0,read);}return memory.ToArray();}
+  string updates=Path.Combine(root,"updates"),high=Path.Combine(updates,"highest-serial");DurableFiles.NoLinks(updates);Directory.CreateDirectory(updates);DurableFiles.NoLinks(high);long highest=File.Exists(high)?long.Parse(File.ReadAllText(high)):0;
+  State="checking";byte[] manifest=await Fetch("/downloads/update/"+channel+"-"+mode+".json",65536); var envelope=JsonNode.Parse(manifest)!.AsObject(); var probe=SignedUpdate.Verify(envelope,trust,DateTimeOffset.UtcNow.ToUnixTimeSeconds()); if(probe["type"]?.GetValue<string>()=="release"&&probe["mode"]?.GetValue<string>()==mode&&probe["channel"]?.GetValue<string>()==channel&&probe["version"]?.GetValue<string>()==version){State="current";return null;} var release=SignedUpdate.Release(envelope,trust,origin,mode,version,channel,highest,DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+  string stage=Path.Combine(updates,release.Serial.ToString());DurableFiles.NoLinks(stage);
+  if(!Directory.Exists(stage)&&Directory.EnumerateDirectories(updates).Take(3).Count()>=3)throw new IOException("Review retained update rollback packages before staging another release");
+  var disk=new DriveInfo(Path.GetPathRoot(root)!);if(disk.AvailableFreeSpace<512L*1048576+release.Size*3)throw new IOException("Insufficient update staging/rollback reserve");
+  Directory.CreateDirectory(stage);
+  if(File.Exists(Path.Combine(stage,"updater-worker.exe"))||File.Exists(Path.Combine(stage,"result.json"))){State="held:previous-update-attempt";return null;}
+  string binary=Path.Combine(stage,"package.exe");if(!File.Exists(binary)||!SignedUpdate.FileMatches(binary,release)){State="downloading";byte[] payload=await Fetch(release.Url,(int)release.Size);if(payload.Length!=release.Size||!Convert.ToHexString(SHA256.HashData(payload)).Equals(release.Sha256,StringComparison.OrdinalIgnoreCase))throw new CryptographicException("Update package digest mismatch");DurableFiles.Write(binary,payload);}
+  DurableFiles.Write(Path.Combine(stage,"release.json"),manifest);DurableFiles.Write(high,Encoding.UTF8.GetBytes(release.Serial.ToString()));State="staged:"+release.Version;
+  // Service application requires an exact current-version permit. A user unit
+  // cannot silently consume a service permit for another scope.
+  string permitPath=Path.Combine(updates,"permit.json");if(mode!="service"||!File.Exists(permitPath))return null;DurableFiles.NoLinks(permitPath);byte[] permit=File.ReadAllBytes(permitPath);SignedUpdate.Permit(JsonNode.Parse(permit)!.AsObject(),trust,release,device,version,DateTimeOffset.UtcNow.ToUnixTimeSeconds());var pv=SignedUpdate.Verify(JsonNode.Parse(permit)!.AsObject(),trust,DateTimeOffset.UtcNow.ToUnixTimeSeconds());AuthorizedUntil=Math.Min(pv["until"]!.GetValue<long>(),pv["ready_at"]!.GetValue<long>()+180);
+  DurableFiles.Write(Path.Combine(stage,"permit.json"),permit);State="authorized:"+release.Version;return stage;}
+}
