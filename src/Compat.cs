@@ -51,5 +51,10 @@ sealed class SocketsHttpHandler:HttpClientHandler{
 class TextBox:System.Windows.Forms.TextBox{
  string placeholder="";
  public string PlaceholderText{get=>placeholder;set{placeholder=value??"";Invalidate();}}
- protected override void OnPaint(PaintEventArgs e){base.OnPaint(e);if(TextLength==0&&!Focused)TextRenderer.DrawText(e.Graphics,placeholder,Font,ClientRectangle,SystemColors.GrayText,TextFormatFlags.Left|TextFormatFlags.VerticalCenter);}
+ protected override void WndProc(ref Message m){base.WndProc(ref m);if(m.Msg==0x000F&&TextLength==0&&!Focused&&placeholder.Length>0){using var graphics=CreateGraphics();TextRenderer.DrawText(graphics,placeholder,Font,ClientRectangle,SystemColors.GrayText,TextFormatFlags.Left|TextFormatFlags.VerticalCenter);}}
+ protected override void OnLostFocus(EventArgs e){base.OnLostFocus(e);Invalidate();}
+}
+// FileShare.None held against other processes too, as on Windows: Mono keeps share modes per process.
+sealed class FileStream:System.IO.FileStream{
+ public FileStream(string path,FileMode mode,FileAccess access,FileShare share,int bufferSize=4096,FileOptions options=FileOptions.None):base(path,mode,access,share,bufferSize,options){if(share==FileShare.None&&!OperatingSystem.IsWindows())try{Lock(0,0);}catch{Dispose();throw;}}
 }

@@ -5,7 +5,7 @@ sealed class Agent:IDisposable{
  string root="",device="",session="",connection="подключение…",job="нет";FileStream? instance;RSA? key,controller;JobStore? store;NetworkTransport? transport;
  public Agent(string config,string? state,Action<string> update,CancellationToken token,CredentialStore credentials,bool service=false){this.config=config;this.state=state;this.update=update;this.token=token;this.credentials=credentials;this.service=service;}
  public async Task Run(){
-  root=NetworkPolicy.PortableRoot(config,state);Directory.CreateDirectory(root);instance=new FileStream(Path.Combine(root,"instance.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
+  root=NetworkPolicy.PortableRoot(config,state);Directory.CreateDirectory(Path.Combine(root,"jobs"));instance=new FileStream(Path.Combine(root,"instance.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
   var settings=JsonNode.Parse(File.ReadAllText(config))!;var endpoint=new Uri(settings["endpoint"]!.GetValue<string>());string controllerPublic=settings["controller_public"]!.GetValue<string>();
   controller=Crypto.Public(controllerPublic);key=Identity();byte[] spki=key.ExportSubjectPublicKeyInfo();device=Convert.ToHexString(SHA256.HashData(spki));
   string enrollment=Path.Combine(root,"enrollment.request");if(!File.Exists(enrollment))DurableFiles.Write(enrollment,Json(new JsonObject{["device"]=device,["public"]=Crypto.B64(spki),["computer"]=Environment.MachineName,["version"]=Branding.Version}));
