@@ -43,7 +43,7 @@ sealed class Agent:IDisposable{
  async Task Execute(JsonObject envelope){
   JsonObject command;string id;
   try{command=Crypto.Unpack(envelope,key!,controller!);id=command["id"]!.GetValue<string>();if(command["session"]?.GetValue<string>()!=session)throw new CryptographicException("Command for another session");store!.Accept(id,session);}
-  catch(Exception e){connection="команда отклонена: "+e.GetBaseException().Message;return;}
+  catch(Exception e){job="команда отклонена: "+e.GetBaseException().Message;return;}
   job="выполняется "+id;string dir=store.DirectoryFor(id),script=Path.Combine(dir,"command.ps1"),stdout=Path.Combine(dir,"stdout.txt"),stderr=Path.Combine(dir,"stderr.txt");
   var result=new JsonObject{["id"]=id,["session"]=session,["exit_code"]=null,["stdout"]="",["stderr"]=""};
   try{
