@@ -8,7 +8,7 @@ public class AgentTests{
   Support.WaitFor(()=>agent.Status.Contains("подключено"));return agent;
  }
  static JsonObject Command(string script,string? id=null,int timeout=60,params string[] credentials)=>new(){["id"]=id??Support.NewId(),["script"]=script,["credentials"]=new JsonArray([..credentials.Select(n=>JsonValue.Create(n))]),["timeout_seconds"]=timeout};
- [Fact]public void EnrolsRunsScriptsWithSessionCredentialsAndDeliversResults(){
+ [Fact]public async Task EnrolsRunsScriptsWithSessionCredentialsAndDeliversResults(){
   using var controller=new ControllerProcess();var credentials=new CredentialStore();credentials.Set("AD_USER","corp\\ivanov");
   using var agent=new AgentRun(controller.Config,credentials);
   Support.WaitFor(()=>agent.Status.Contains("ожидает одобрения"));
@@ -32,7 +32,7 @@ public class AgentTests{
   Support.WaitFor(()=>File.Exists(controller.Result(slowId)),30);Assert.True(Support.Read(controller.Result(slowId))["timed_out"]!.GetValue<bool>());
   var running=Command("Start-Sleep -Seconds 60");controller.Queue(agent.Device,running);string runningId=running["id"]!.GetValue<string>();
   Support.WaitFor(()=>agent.Status.Contains("выполняется "+runningId));agent.Stop.Cancel();
-  Assert.True(agent.Task.Wait(TimeSpan.FromSeconds(15)));Assert.True(File.Exists(agent.File("jobs",runningId,"pending-result.json")));
+  Assert.Same(agent.Task,await Task.WhenAny(agent.Task,Task.Delay(15000)));await agent.Task;Assert.True(File.Exists(agent.File("jobs",runningId,"pending-result.json")));
  }
  [Fact]public void UnacknowledgedResultStaysPendingAndIsDeliveredLater(){
   using var controller=new ControllerProcess();using var agent=Approved(controller);
