@@ -63,8 +63,8 @@ static class Server{
      string key64=request["public"]!.GetValue<string>();if(Convert.ToHexString(SHA256.HashData(Crypto.UnB64(key64)))!=device)return (HttpStatusCode.Forbidden,[]);
      if(!File.Exists(file)){Directory.CreateDirectory(Path.GetDirectoryName(file)!);File.WriteAllText(file,new JsonObject{["device"]=device,["public"]=key64,["approved"]=false,["first_seen"]=DateTime.UtcNow.ToString("O")}.ToJsonString());Console.WriteLine("Новое устройство ждёт одобрения: "+device);}
     }
-    if(!File.Exists(file)||JsonNode.Parse(File.ReadAllText(file))!["approved"]?.GetValue<bool>()!=true)return (HttpStatusCode.Forbidden,[]);
-    using var runner=Crypto.Public(JsonNode.Parse(File.ReadAllText(file))!["public"]!.GetValue<string>());
+    var record=File.Exists(file)?JsonNode.Parse(File.ReadAllText(file))!:null;if(record?["approved"]?.GetValue<bool>()!=true)return (HttpStatusCode.Forbidden,[]);
+    using var runner=Crypto.Public(record!["public"]!.GetValue<string>());
     if(path=="/v1/result"){
      var result=Crypto.Unpack(request["result"]!.AsObject(),key,runner);string id=result["id"]!.GetValue<string>();if(!JobStore.ValidId(id))return (HttpStatusCode.BadRequest,[]);
      Directory.CreateDirectory(Path.Combine(dir,"results"));File.WriteAllText(Path.Combine(dir,"results",id+".json"),result.ToJsonString());Console.WriteLine("Результат "+id+": код "+result["exit_code"]);
