@@ -1,7 +1,7 @@
 using System.Diagnostics;using System.Net;using System.Security.Cryptography;using System.Text;using System.Text.Json.Nodes;
 namespace WorkRunner;
 sealed class Agent:IDisposable{
- readonly string config;readonly string? state;readonly Action<string> update;readonly CancellationToken token;readonly CredentialStore credentials;readonly bool service;readonly SemaphoreSlim wake=new(0);
+ readonly string config;readonly string? state;readonly Action<string> update;readonly CancellationToken token;readonly CredentialStore credentials;readonly bool service;readonly SemaphoreSlim wake=new(0);readonly int pid=Process.GetCurrentProcess().Id;
  string root="",device="",session="",connection="подключение…",job="нет";FileStream? instance;RSA? key,controller;JobStore? store;NetworkTransport? transport;
  public Agent(string config,string? state,Action<string> update,CancellationToken token,CredentialStore credentials,bool service=false){this.config=config;this.state=state;this.update=update;this.token=token;this.credentials=credentials;this.service=service;}
  public async Task Run(){
@@ -13,7 +13,7 @@ sealed class Agent:IDisposable{
   var updates=new UpdateChannel(root,service?"service":"portable",Branding.Version,device,endpoint,controllerPublic);Task? running=null,staging=null;var nextStage=DateTime.MinValue;
   while(!token.IsCancellationRequested){
    try{
-    DurableFiles.Write(Path.Combine(root,"heartbeat.json"),Json(new JsonObject{["pid"]=Process.GetCurrentProcess().Id,["version"]=Branding.Version,["utc"]=DateTime.UtcNow.ToString("O")}));
+    DurableFiles.Write(Path.Combine(root,"heartbeat.json"),Json(new JsonObject{["pid"]=pid,["version"]=Branding.Version,["utc"]=DateTime.UtcNow.ToString("O")}));
     long now=DateTimeOffset.UtcNow.ToUnixTimeSeconds();if(store.Pending(now) is {} work&&work.Due<=now)await Deliver(work);
     if(running?.IsCompleted==true){await running;running=null;}
     if(running==null){if(staging?.IsCompleted!=false&&DateTime.UtcNow>=nextStage){nextStage=DateTime.UtcNow.AddMinutes(10);staging=Stage(updates);}if(await Poll(spki) is {} command)running=Task.Run(()=>Execute(command));}
@@ -37,7 +37,7 @@ sealed class Agent:IDisposable{
    if(code==HttpStatusCode.Forbidden){connection="ожидает одобрения оператором";return null;}
    if(code!=HttpStatusCode.OK&&code!=HttpStatusCode.NoContent)throw new HttpRequestException("HTTP "+(int)code);
    string approved=Path.Combine(root,"approved.marker");if(!File.Exists(approved))DurableFiles.Write(approved,Encoding.UTF8.GetBytes(device));
-   DurableFiles.Write(Path.Combine(root,"update-health.json"),Json(new JsonObject{["pid"]=Process.GetCurrentProcess().Id,["version"]=Branding.Version,["poll_confirmed"]=true,["utc"]=DateTime.UtcNow.ToString("O")}));
+   DurableFiles.Write(Path.Combine(root,"update-health.json"),Json(new JsonObject{["pid"]=pid,["version"]=Branding.Version,["poll_confirmed"]=true,["utc"]=DateTime.UtcNow.ToString("O")}));
    connection="подключено";return answer?["command"]?.AsObject();
   }catch(Exception e) when(!token.IsCancellationRequested){connection="ошибка: "+e.GetBaseException().Message;return null;}
  }
@@ -45,12 +45,12 @@ sealed class Agent:IDisposable{
   JsonObject command;string id;
   try{command=Crypto.Unpack(envelope,key!,controller!);id=command["id"]!.GetValue<string>();if(command["session"]?.GetValue<string>()!=session)throw new CryptographicException("Command for another session");store!.Accept(id,session);}
   catch(Exception e){job="команда отклонена: "+e.GetBaseException().Message;return;}
-  job="выполняется "+id;string dir=store.DirectoryFor(id),script=Path.Combine(dir,"command.ps1"),stdout=Path.Combine(dir,"stdout.txt"),stderr=Path.Combine(dir,"stderr.txt");
+  job="выполняется "+id;string dir=store.DirectoryFor(id),workspace=Path.Combine(dir,"workspace"),script=Path.Combine(dir,"command.ps1"),stdout=Path.Combine(dir,"stdout.txt"),stderr=Path.Combine(dir,"stderr.txt");
   var result=new JsonObject{["id"]=id,["session"]=session,["exit_code"]=null,["stdout"]="",["stderr"]=""};
   try{
-   File.WriteAllText(script,command["script"]!.GetValue<string>(),new UTF8Encoding(true));Directory.CreateDirectory(Path.Combine(dir,"workspace"));
+   File.WriteAllText(script,command["script"]!.GetValue<string>(),new UTF8Encoding(true));Directory.CreateDirectory(workspace);
    var selected=credentials.Select(command["credentials"]?.AsArray().Select(n=>n!.GetValue<string>())??[]);
-   using var child=new ChildJob(script,Path.Combine(dir,"workspace"),stdout,stderr,selected);
+   using var child=new ChildJob(script,workspace,stdout,stderr,selected);
    var deadline=DateTime.UtcNow.AddSeconds(command["timeout_seconds"]?.GetValue<int>()??3600);int? code;bool killed=false;
    while((code=child.ExitCode)==null){if(!killed&&(token.IsCancellationRequested||DateTime.UtcNow>deadline)){killed=true;child.Kill();if(token.IsCancellationRequested)result["error"]="Runner stopped";else result["timed_out"]=true;}await Task.Delay(200);}
    result["exit_code"]=code;result["stdout"]=File.ReadAllText(stdout);result["stderr"]=File.ReadAllText(stderr);

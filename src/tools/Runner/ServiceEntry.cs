@@ -35,11 +35,10 @@ static class ServiceEntry {
   if(!config.Equals(ConfigPath,StringComparison.OrdinalIgnoreCase)&&File.Exists(config))File.Copy(config,ConfigPath,true);
   if(!File.Exists(ConfigPath))throw new FileNotFoundException("runner.json is required beside the setup program",ConfigPath);
   string watchdog=Path.Combine(InstallDirectory,"Watchdog.ps1");using(var source=Assembly.GetExecutingAssembly().GetManifestResourceStream("Watchdog.ps1")!)using(var target=File.Create(watchdog))source.CopyTo(target);
-  Exec("sc.exe",exists?"config":"create",Name,"binPath=","\""+Binary+"\" --service","start=","auto");
-  Exec("schtasks.exe","/Create","/F","/TN",Name+"-Watchdog","/SC","MINUTE","/MO","5","/RU","SYSTEM","/TR","powershell.exe -NoProfile -NonInteractive -ExecutionPolicy Bypass -File \""+watchdog+"\"");
+  ServiceUpdate.Run("sc.exe",exists?"config":"create",Name,"binPath=","\""+Binary+"\" --service","start=","auto");
+  ServiceUpdate.Run("schtasks.exe","/Create","/F","/TN",Name+"-Watchdog","/SC","MINUTE","/MO","5","/RU","SYSTEM","/TR","powershell.exe -NoProfile -NonInteractive -ExecutionPolicy Bypass -File \""+watchdog+"\"");
   StartAfterUpdate();
  }
- static void Exec(string program,params string[] args){var start=new ProcessStartInfo(program){UseShellExecute=false,CreateNoWindow=true};foreach(var a in args)start.ArgumentList.Add(a);using var process=Process.Start(start)!;process.WaitForExit();if(process.ExitCode!=0)throw new IOException(program+" failed: "+process.ExitCode);}
  sealed class RunnerService:ServiceBase{
   readonly CancellationTokenSource stop=new();Task? agent;
   public RunnerService(){ServiceName=Name;CanStop=true;CanShutdown=true;}
