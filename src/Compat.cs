@@ -41,6 +41,9 @@ public sealed class BouncyRsa:RSA{
  public override byte[] Encrypt(byte[] data,RSAEncryptionPadding padding){var oaep=Oaep(padding);oaep.Init(true,new ParametersWithRandom(Public,new SecureRandom()));return oaep.ProcessBlock(data,0,data.Length);}
  public override byte[] Decrypt(byte[] data,RSAEncryptionPadding padding){var oaep=Oaep(padding);oaep.Init(false,Private);try{return oaep.ProcessBlock(data,0,data.Length);}catch(InvalidCipherTextException e){throw new CryptographicException(e.Message,e);}}
 }
+// The entry point: a host that starts the exe through AppDomain.ExecuteAssembly, as mono-service does, compiles it before the
+// module initializer has attached Costura's loader, and Program.Main needs the embedded assemblies to compile.
+static class Start{[STAThread]static int Main(string[] args){RuntimeHelpers.RunModuleConstructor(typeof(Start).Module.ModuleHandle);return Program.Main(args);}}
 static class RsaKeyInfo{
  public static void ImportSubjectPublicKeyInfo(this RSA rsa,byte[] source,out int bytesRead){var key=(RsaKeyParameters)PublicKeyFactory.CreateKey(source);rsa.ImportParameters(new RSAParameters{Modulus=key.Modulus.ToByteArrayUnsigned(),Exponent=key.Exponent.ToByteArrayUnsigned()});bytesRead=source.Length;}
  public static byte[] ExportSubjectPublicKeyInfo(this RSA rsa){var p=rsa.ExportParameters(false);return SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(new RsaKeyParameters(false,new BigInteger(1,p.Modulus),new BigInteger(1,p.Exponent))).GetDerEncoded();}

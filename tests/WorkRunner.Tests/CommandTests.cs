@@ -1,4 +1,4 @@
-using System.Security.Cryptography;using System.Text;using System.Text.Json.Nodes;
+using System.Diagnostics;using System.Security.Cryptography;using System.Text;using System.Text.Json.Nodes;
 namespace WorkRunner.Tests;
 // The commands as a user runs them: `mono WorkRunner.exe ...` through Program.Main and ServiceEntry.Run.
 public class CommandTests{
@@ -31,5 +31,22 @@ public class CommandTests{
   Assert.NotEqual(0,Support.Runner("--release-diagnostic-hold",Support.NewId(),"--state-dir",root).code);
   Assert.Equal(0,Support.Runner("--export-replay-keys",export,"--state-dir",root).code);
   foreach(string id in new[]{acked,replay})Assert.Equal(id,Support.Read(Path.Combine(export,id,"accepted.json"))["id"]!.GetValue<string>());
+ }
+ [Fact]public void ServiceStartsUnderMonoServiceRunsScriptsAndStopsOnSigterm(){
+  using var controller=new ControllerProcess();string dir=Support.Temp(),lockFile=Path.Combine(dir,"service.lock"),state=ServiceEntry.StateDirectory;
+  Directory.CreateDirectory(Path.Combine(dir,"PrideNia","WorkRunner"));File.Copy(controller.Config,Path.Combine(dir,"PrideNia","WorkRunner","runner.json"));
+  string exe=Path.Combine(dir,"LorreNor.exe");File.Copy(Support.Bin("WorkRunner.exe"),exe);
+  var start=new ProcessStartInfo("mono-service"){UseShellExecute=false,EnvironmentVariables={["LD_LIBRARY_PATH"]=AppContext.BaseDirectory}};foreach(var a in new[]{"-d:"+dir,"-l:"+lockFile,exe,"--service"})start.ArgumentList.Add(a);Process.Start(start)!.WaitForExit();
+  Support.WaitFor(()=>File.Exists(lockFile)&&File.ReadAllText(lockFile).Trim().Length>0);int pid=int.Parse(File.ReadAllText(lockFile).Trim());string command=$"/proc/{pid}/cmdline";
+  try{
+   Support.WaitFor(()=>File.Exists(Path.Combine(state,"enrollment.request")));string device=Support.Read(Path.Combine(state,"enrollment.request"))["device"]!.GetValue<string>();
+   Support.WaitFor(()=>File.Exists(Path.Combine(controller.Dir,"devices",device+".json")));Assert.Equal(0,controller.Run("approve",device));
+   Support.WaitFor(()=>File.Exists(Path.Combine(state,"update-health.json"))&&Support.Read(Path.Combine(state,"update-health.json"))["pid"]!.GetValue<int>()==pid);
+   Assert.True(Support.Read(Path.Combine(state,"update-health.json"))["poll_confirmed"]!.GetValue<bool>());Assert.Equal(pid,Support.Read(Path.Combine(state,"heartbeat.json"))["pid"]!.GetValue<int>());
+   string script=Path.Combine(controller.Dir,"hello.ps1");File.WriteAllText(script,"Write-Output hello");Assert.Equal(0,controller.Run("run",device,script));
+   Support.WaitFor(()=>Directory.Exists(Path.Combine(controller.Dir,"results"))&&Directory.GetFiles(Path.Combine(controller.Dir,"results")).Length>0);
+   Assert.Equal("hello",Support.Read(Directory.GetFiles(Path.Combine(controller.Dir,"results")).Single())["stdout"]!.GetValue<string>().Trim());
+  }finally{Process.Start("kill",pid.ToString())!.WaitForExit();}
+  Support.WaitFor(()=>!File.Exists(command)||File.ReadAllText(command).Length==0,30);
  }
 }

@@ -16,7 +16,7 @@ using System.Windows.Forms;
 using Microsoft.Data.Sqlite;
 namespace WorkRunner;
 static class Program {
- [STAThread]static int Main(string[] args){
+ [STAThread]internal static int Main(string[] args){
   if(args.Contains("--package-manifest"))return RuntimeSelfTest.Manifest();
   if(args.Contains("--package-self-test"))return RuntimeSelfTest.Run();          
   int i=Array.IndexOf(args,"--job-acknowledged");
