@@ -110,6 +110,7 @@ sealed class JobStore : IDisposable
     {
         string jobs = Path.Combine(root, "jobs");
         DurableFiles.NoLinks(jobs);
+        if (!Directory.Exists(jobs)) return;
         string[] unknown = Directory.EnumerateDirectories(jobs).Where(d => ValidId(Path.GetFileName(d)) && !File.Exists(Path.Combine(d, "accepted.json")) && !Contains(Path.GetFileName(d))).ToArray();
         if (unknown.Length > 0) throw new IOException("Legacy job directories require inspection (originals preserved):\n" + string.Join("\n", unknown));
         int changed = 0;
@@ -201,7 +202,7 @@ sealed class JobStore : IDisposable
         string digest = Convert.ToHexString(SHA256.HashData(bytes));
         lock (gate) Sql("UPDATE work SET state='pending',digest=$h,due=0 WHERE id=$id", ("$h", digest), ("$id", id));
     }
-    public StoredWork? Pending(long now) { lock (gate) return Rows("SELECT id,state,success,acked,due,digest,attempt,reason FROM work WHERE state='pending' ORDER BY due,id LIMIT 1").FirstOrDefault(); }
+    public StoredWork? Pending(long now) { lock (gate) return Rows("SELECT id,state,success,acked,due,digest,attempt,reason FROM work WHERE state='pending' AND due<=$now ORDER BY due,id LIMIT 1", ("$now", now)).FirstOrDefault(); }
     public StoredWork? Garbage(long now) { lock (gate) return Rows("SELECT id,state,success,acked,due,digest,attempt,reason FROM work WHERE state='acked' AND due<=$now ORDER BY due,id LIMIT 1", ("$now", now)).FirstOrDefault(); }
     public void Acknowledge(string id)
     {

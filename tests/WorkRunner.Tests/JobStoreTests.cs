@@ -2,7 +2,7 @@ using System.Security.Cryptography;using System.Text;using System.Text.Json.Node
 namespace WorkRunner.Tests;
 public class JobStoreTests{
  static readonly byte[] Envelope=Encoding.UTF8.GetBytes("{\"cipher\":\"x\"}");
- static JobStore Open(string root,string identity="device-a"){Directory.CreateDirectory(Path.Combine(root,"jobs"));return new JobStore(root,identity);}
+ static JobStore Open(string root,string identity="device-a")=>new JobStore(root,identity);
  static long Now=>DateTimeOffset.UtcNow.ToUnixTimeSeconds();
  [Fact]public void AcceptRefusesARepeatedId(){
   using var store=Open(Support.Temp());string id=Support.NewId();
@@ -23,8 +23,8 @@ public class JobStoreTests{
   string root=Support.Temp(),acked=Support.NewId(),failing=Support.NewId();using var store=Open(root);
   foreach(string id in new[]{acked,failing}){store.Accept(id,"s1");store.Spool(id,Envelope,false);}
   store.Acknowledge(acked);Assert.True(JobStore.WasAcknowledged(root,acked));Assert.False(JobStore.WasAcknowledged(root,failing));Assert.Equal("cleanup-pending",store.CleanupStatus());
-  store.Retry(failing,"offline");var first=store.Pending(Now)!;Assert.InRange(first.Due-Now,1,2);Assert.Equal("offline",first.Reason);
-  store.Retry(failing,"offline");Assert.InRange(store.Pending(Now)!.Due-Now,3,4);
+  store.Retry(failing,"offline");Assert.Null(store.Pending(Now));var first=store.Pending(Now+300)!;Assert.InRange(first.Due-Now,1,2);Assert.Equal("offline",first.Reason);
+  store.Retry(failing,"offline");Assert.InRange(store.Pending(Now+300)!.Due-Now,3,4);
  }
  [Fact]public void LegacyFoldersAreImportedAndUnknownOnesRefused(){
   string root=Support.Temp(),id=Support.NewId(),job=Path.Combine(root,"jobs",id);Directory.CreateDirectory(job);

@@ -43,7 +43,7 @@ internal static class ServiceUpdate{
    return 0;
   }catch(Exception ex){
    var rolledBack=false;
-   if(installed){try{ServiceEntry.StopForUpdate();ServiceEntry.MakeOwnedBinaryWritable();File.Copy(Path.Combine(stage,"previous.exe"),Installed,true);File.Copy(Path.Combine(stage,"previous-watchdog.ps1"),Path.Combine(ServiceEntry.InstallDirectory,"Watchdog.ps1"),true);Run(Installed,"--quiet");VerifyRunning(previousVersion!);rolledBack=true;File.Delete(marker);}catch{}}
+   if(installed){try{ServiceEntry.StopForUpdate();using(var source=new SqliteConnection("Data Source="+Path.Combine(stage,"preimage.sqlite")))using(var dest=new SqliteConnection("Data Source="+Path.Combine(Root,"jobs-v2.sqlite"))){source.Open();dest.Open();source.BackupDatabase(dest);}ServiceEntry.MakeOwnedBinaryWritable();File.Copy(Path.Combine(stage,"previous.exe"),Installed,true);File.Copy(Path.Combine(stage,"previous-watchdog.ps1"),Path.Combine(ServiceEntry.InstallDirectory,"Watchdog.ps1"),true);Run(Installed,"--quiet");VerifyRunning(previousVersion!);rolledBack=true;File.Delete(marker);}catch{}}
    else if(serviceStopped){try{ServiceEntry.StartAfterUpdate();VerifyRunning(previousVersion!);File.Delete(marker);}catch{}}
    else if(marked)File.Delete(marker);
    DurableFiles.Write(Path.Combine(stage,"result.json"),JsonSerializer.SerializeToUtf8Bytes(new{status="failed",stage=step,type=ex.GetType().Name,native=(ex as System.ComponentModel.Win32Exception)?.NativeErrorCode,message=ex.Message,rolled_back=rolledBack,utc=DateTime.UtcNow}));
