@@ -14,7 +14,7 @@ sealed class Agent:IDisposable{
   while(!token.IsCancellationRequested){
    try{
     DurableFiles.Write(Path.Combine(root,"heartbeat.json"),Json(new JsonObject{["pid"]=pid,["version"]=Branding.Version,["utc"]=DateTime.UtcNow.ToString("O")}));
-    long now=DateTimeOffset.UtcNow.ToUnixTimeSeconds();if(store.Pending(now) is {} work)await Deliver(work);
+    if(store.Pending(DateTimeOffset.UtcNow.ToUnixTimeSeconds()) is {} work)await Deliver(work);
     if(running?.IsCompleted==true){await running;running=null;}
     if(running==null){if(staging?.IsCompleted!=false&&DateTime.UtcNow>=nextStage){nextStage=DateTime.UtcNow.AddMinutes(10);staging=Stage(updates);}if(await Poll(spki) is {} command)running=Task.Run(()=>Execute(command));}
     update($"Устройство: {device}\r\nСвязь: {connection}\r\nЗадание: {job}\r\nОчистка истории: {(history.IsFaulted?"остановлена: "+history.Exception!.GetBaseException().Message:store.CleanupStatus()??"нет")}\r\nОбновления: {updates.State??"выключены"}");
