@@ -12,18 +12,18 @@ internal static class ServiceUpdate{
   try{
    if(!System.Security.Principal.WindowsIdentity.GetCurrent().IsSystem||Native.Identity().session_id!=0)throw new IOException("SYSTEM update worker required");
    var cfg=System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(ServiceEntry.ConfigPath))!;using var controller=Crypto.Public(cfg["controller_public"]!.GetValue<string>());
-   var supply=File.ReadAllText(Path.Combine(Root,"jobs-v2.marker"));previousVersion=FileVersionInfo.GetVersionInfo(Installed).FileVersion!.Split('+')[0];previousVersion=Version.Parse(previousVersion).ToString(3);
+   var device=File.ReadAllText(Path.Combine(Root,"jobs-v2.marker"));previousVersion=FileVersionInfo.GetVersionInfo(Installed).FileVersion!.Split('+')[0];previousVersion=Version.Parse(previousVersion).ToString(3);
    var releaseJson=System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllBytes(Path.Combine(stage,"release.json")))!.AsObject();var channel=SignedUpdate.Verify(releaseJson,controller,DateTimeOffset.UtcNow.ToUnixTimeSeconds())["channel"]!.GetValue<string>();var release=SignedUpdate.Release(releaseJson,controller,new Uri(cfg["endpoint"]!.GetValue<string>()),"service",previousVersion,channel,0,DateTimeOffset.UtcNow.ToUnixTimeSeconds());
    if(Path.GetFileName(stage)!=release.Serial.ToString())throw new IOException("Stage generation mismatch");
-   var permit=System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllBytes(Path.Combine(stage,"permit.json")))!.AsObject();SignedUpdate.Permit(permit,controller,release,supply,previousVersion,DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+   var permit=System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllBytes(Path.Combine(stage,"permit.json")))!.AsObject();SignedUpdate.Permit(permit,controller,release,device,previousVersion,DateTimeOffset.UtcNow.ToUnixTimeSeconds());
    var package=Path.Combine(stage,"package.exe");if(!SignedUpdate.FileMatches(package,release))throw new CryptographicException("Staged update changed");
    if(Version.Parse(FileVersionInfo.GetVersionInfo(package).FileVersion!).ToString(3)!=release.Version)throw new IOException("Binary version differs from signed release");
-   Run(package,"--package-self-test","--quiet");SignedUpdate.Permit(permit,controller,release,supply,previousVersion,DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+   Run(package,"--package-self-test","--quiet");SignedUpdate.Permit(permit,controller,release,device,previousVersion,DateTimeOffset.UtcNow.ToUnixTimeSeconds());
    if(File.Exists(marker))throw new IOException("Another update requires inspection");DurableFiles.Write(marker,Encoding.UTF8.GetBytes(release.Serial.ToString()));marked=true;
-   SignedUpdate.Permit(permit,controller,release,supply,previousVersion,DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+   SignedUpdate.Permit(permit,controller,release,device,previousVersion,DateTimeOffset.UtcNow.ToUnixTimeSeconds());
    step="stop";serviceStopped=true;ServiceEntry.StopForUpdate();
    using(new FileStream(Path.Combine(Root,"instance.lock"),FileMode.Open,FileAccess.ReadWrite,FileShare.None)){
-    using var store=new JobStore(Root,supply,null);
+    using var store=new JobStore(Root,device,null);
     if(store.HasUnsettled())throw new IOException("Pending/executing state blocks update");
     foreach(var name in new[]{"identity.dpapi","enrollment.request","approved.marker","network.json"}){var path=Path.Combine(Root,name);if(File.Exists(path)){DurableFiles.NoLinks(path);preserved[name]=Hash(path);}}
     preserved["runner.json"]=Hash(ServiceEntry.ConfigPath);
@@ -39,7 +39,7 @@ internal static class ServiceUpdate{
    step="verify";Run(Installed,"--quiet");VerifyRunning(release.Version);
    foreach(var item in preserved)if(Hash(item.Key=="runner.json"?ServiceEntry.ConfigPath:Path.Combine(Root,item.Key))!=item.Value)throw new IOException("Update changed protected identity/configuration");
    DurableFiles.Move(Path.Combine(stage,"permit.json"),Path.Combine(stage,"used-permit.json"));File.Delete(marker);
-   DurableFiles.Write(Path.Combine(stage,"result.json"),JsonSerializer.SerializeToUtf8Bytes(new{status="accepted",old=previousVersion,version=release.Version,supply,utc=DateTime.UtcNow}));
+   DurableFiles.Write(Path.Combine(stage,"result.json"),JsonSerializer.SerializeToUtf8Bytes(new{status="accepted",old=previousVersion,version=release.Version,supply=device,utc=DateTime.UtcNow}));
    return 0;
   }catch(Exception ex){
    var rolledBack=false;
