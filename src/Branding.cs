@@ -90,9 +90,9 @@ internal static class CredentialTransportTest
         {
             var store = new CredentialStore(); store.Set("TEST_TOKEN", "nonsecret-transport-sentinel");
             try { store.Select(["MISSING"]); return 2; } catch (Exception) { }
-            string script = Path.Combine(dir, "check.ps1"), r1 = Path.Combine(dir, "out"), r2 = Path.Combine(dir, "err");
+            string script = Path.Combine(dir, "check.ps1"), stdout = Path.Combine(dir, "out"), stderr = Path.Combine(dir, "err");
             File.WriteAllText(script, "if ($env:WORKRUNNER_CRED_TEST_TOKEN -cne 'nonsecret-transport-sentinel') { exit 3 }; exit 0");
-            using (var child = new ChildJob(script, dir, r1, r2, store.Select(["TEST_TOKEN"])))
+            using (var child = new ChildJob(script, dir, stdout, stderr, store.Select(["TEST_TOKEN"])))
             {
                 DateTime deadline = DateTime.UtcNow.AddSeconds(15);
                 while (child.ExitCode == null && DateTime.UtcNow < deadline) Thread.Sleep(100);
