@@ -28,8 +28,7 @@ internal static class ServiceUpdate{
     foreach(var name in new[]{"identity.dpapi","enrollment.request","approved.marker","network.json"}){var path=Path.Combine(Root,name);if(File.Exists(path)){DurableFiles.NoLinks(path);preserved[name]=Hash(path);}}
     preserved["runner.json"]=Hash(ServiceEntry.ConfigPath);
     step="preimage";
-    using(var source=new SqliteConnection("Data Source="+Path.Combine(Root,"jobs-v2.sqlite")))using(var dest=new SqliteConnection("Data Source="+Path.Combine(stage,"preimage.sqlite")))
-{source.Open();dest.Open();source.BackupDatabase(dest);}
+    CopyDatabase(Path.Combine(Root,"jobs-v2.sqlite"),Path.Combine(stage,"preimage.sqlite"));
     File.Copy(Installed,Path.Combine(stage,"previous.exe"),false);
     File.Copy(Path.Combine(ServiceEntry.InstallDirectory,"Watchdog.ps1"),Path.Combine(stage,"previous-watchdog.ps1"),false);
     step="replace";
@@ -43,7 +42,7 @@ internal static class ServiceUpdate{
    return 0;
   }catch(Exception ex){
    var rolledBack=false;
-   if(installed){try{ServiceEntry.StopForUpdate();using(var source=new SqliteConnection("Data Source="+Path.Combine(stage,"preimage.sqlite")))using(var dest=new SqliteConnection("Data Source="+Path.Combine(Root,"jobs-v2.sqlite"))){source.Open();dest.Open();source.BackupDatabase(dest);}ServiceEntry.MakeOwnedBinaryWritable();File.Copy(Path.Combine(stage,"previous.exe"),Installed,true);File.Copy(Path.Combine(stage,"previous-watchdog.ps1"),Path.Combine(ServiceEntry.InstallDirectory,"Watchdog.ps1"),true);Run(Installed,"--quiet");VerifyRunning(previousVersion!);rolledBack=true;File.Delete(marker);}catch{}}
+   if(installed){try{ServiceEntry.StopForUpdate();CopyDatabase(Path.Combine(stage,"preimage.sqlite"),Path.Combine(Root,"jobs-v2.sqlite"));ServiceEntry.MakeOwnedBinaryWritable();File.Copy(Path.Combine(stage,"previous.exe"),Installed,true);File.Copy(Path.Combine(stage,"previous-watchdog.ps1"),Path.Combine(ServiceEntry.InstallDirectory,"Watchdog.ps1"),true);Run(Installed,"--quiet");VerifyRunning(previousVersion!);rolledBack=true;File.Delete(marker);}catch{}}
    else if(serviceStopped){try{ServiceEntry.StartAfterUpdate();VerifyRunning(previousVersion!);File.Delete(marker);}catch{}}
    else if(marked)File.Delete(marker);
    DurableFiles.Write(Path.Combine(stage,"result.json"),JsonSerializer.SerializeToUtf8Bytes(new{status="failed",stage=step,type=ex.GetType().Name,native=(ex as System.ComponentModel.Win32Exception)?.NativeErrorCode,message=ex.Message,rolled_back=rolledBack,utc=DateTime.UtcNow}));
@@ -53,6 +52,7 @@ internal static class ServiceUpdate{
    try{Run(Scheduler,"/Delete","/TN",task,"/F");}catch{}
   }
  }
+ static void CopyDatabase(string from,string to){using(var source=new SqliteConnection("Data Source="+from))using(var dest=new SqliteConnection("Data Source="+to)){source.Open();dest.Open();source.BackupDatabase(dest);}}
  static string Hash(string path){using var f=File.OpenRead(path);return Convert.ToHexString(SHA256.HashData(f));}
  static void VerifyRunning(string version){
   for(var i=0;i<60;i++){
